@@ -206,7 +206,7 @@ namespace LanCast {
             while (true) {
                 int magic = br.ReadInt32();
                 if (magic == FrameMagic) break;
-                if (magic == CursorWire.CurMagic) {
+                if (magic == CursorWire.Magic) {
                     CursorWire.CursorPacket cp = CursorWire.Read(br);
                     if (onCursor != null) onCursor(cp);
                     continue;
