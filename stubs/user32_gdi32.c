@@ -120,13 +120,15 @@ static uint32_t *Row(Dib *d, int y)
 static int Copy(Dib *dst, int x, int y, int w, int h, Dib *src, int sx, int sy, int sw, int sh)
 {
     int i, j, tx, ty, fx, fy;
+    uint32_t *to, *from;
     if (w <= 0 || h <= 0 || sw <= 0 || sh <= 0) return 0;
     for (j = 0; j < h; j++) {
         ty = y + j; fy = sy + (int)((int64_t)j * sh / h);
         if (ty < 0 || ty >= dst->h || fy < 0 || fy >= src->h) continue;
+        to = Row(dst, ty); from = Row(src, fy);
         for (i = 0; i < w; i++) {
             tx = x + i; fx = sx + (int)((int64_t)i * sw / w);
-            if (tx >= 0 && tx < dst->w && fx >= 0 && fx < src->w) Row(dst, ty)[tx] = Row(src, fy)[fx];
+            if (tx >= 0 && tx < dst->w && fx >= 0 && fx < src->w) to[tx] = from[fx];
         }
     }
     return 1;
@@ -142,25 +144,26 @@ static int Shift(unsigned long mask)
 /* Copies (sx, sy, w, h) of the root window into the DIB at (x, y), clipped to the screen. */
 static int Grab(Dib *dst, int x, int y, int w, int h, Display *dpy, int sx, int sy)
 {
-    Window root = DefaultRootWindow(dpy);
-    XWindowAttributes wa;
+    int screen = DefaultScreen(dpy);
     XImage *img;
+    uint32_t *to;
     int i, j, rs, gs, bs;
-    if (!XGetWindowAttributes(dpy, root, &wa)) return 0;
     if (sx < 0) { x -= sx; w += sx; sx = 0; }
     if (sy < 0) { y -= sy; h += sy; sy = 0; }
-    if (sx + w > wa.width) w = wa.width - sx;
-    if (sy + h > wa.height) h = wa.height - sy;
+    if (sx + w > DisplayWidth(dpy, screen)) w = DisplayWidth(dpy, screen) - sx;
+    if (sy + h > DisplayHeight(dpy, screen)) h = DisplayHeight(dpy, screen) - sy;
     if (w <= 0 || h <= 0) return 0;
-    img = XGetImage(dpy, root, sx, sy, w, h, AllPlanes, ZPixmap);
+    img = XGetImage(dpy, RootWindow(dpy, screen), sx, sy, w, h, AllPlanes, ZPixmap);
     if (img == NULL) return 0;
     rs = Shift(img->red_mask); gs = Shift(img->green_mask); bs = Shift(img->blue_mask);
     for (j = 0; j < h; j++) {
         if (y + j < 0 || y + j >= dst->h) continue;
+        to = Row(dst, y + j);
         for (i = 0; i < w; i++) {
-            unsigned long p = XGetPixel(img, i, j);
+            unsigned long p;
             if (x + i < 0 || x + i >= dst->w) continue;
-            Row(dst, y + j)[x + i] = (uint32_t)((((p & img->red_mask) >> rs) & 0xff) << 16
+            p = XGetPixel(img, i, j);
+            to[x + i] = (uint32_t)((((p & img->red_mask) >> rs) & 0xff) << 16
                 | (((p & img->green_mask) >> gs) & 0xff) << 8 | (((p & img->blue_mask) >> bs) & 0xff));
         }
     }

@@ -25,6 +25,14 @@ namespace LanCast.Tests
             return f;
         }
 
+        // Changes a small part of the screen, so the next capture has changed tiles.
+        private static void Recolor(Form patch, Color color)
+        {
+            patch.BackColor = color;
+            patch.Refresh();
+            Wire.Pump(delegate { return false; }, 200);
+        }
+
         // Reads frames until a diff frame that carries tiles.
         private static Codec.Frame ReadDiff(BinaryReader r, CursorHandler onCursor)
         {
@@ -55,9 +63,7 @@ namespace LanCast.Tests
                         using (Bitmap b = Codec.DecodeJpeg(key.Tiles[0].Jpeg))
                             Assert.Equal(SystemInformation.VirtualScreen.Size, b.Size);
 
-                        patch.BackColor = Color.Blue;
-                        patch.Refresh();
-                        Wire.Pump(delegate { return false; }, 200);
+                        Recolor(patch, Color.Blue);
                         Codec.Frame diff = ReadDiff(r, null);
                         Assert.Equal(key.Width, diff.Width);
                         Assert.True(diff.Tiles[0].W <= Codec.TileSize && diff.Tiles[0].H <= Codec.TileSize);
@@ -111,16 +117,16 @@ namespace LanCast.Tests
                         List<CursorWire.CursorPacket> got1 = new List<CursorWire.CursorPacket>();
                         BinaryReader r2 = new BinaryReader(c2.GetStream());
                         BinaryReader r1 = new BinaryReader(c1.GetStream());
-                        Codec.ReadFrame(r2, delegate (CursorWire.CursorPacket p) { got2.Add(p); });
-                        Codec.ReadFrame(r1, delegate (CursorWire.CursorPacket p) { got1.Add(p); });
+                        CursorHandler on2 = delegate (CursorWire.CursorPacket p) { got2.Add(p); };
+                        CursorHandler on1 = delegate (CursorWire.CursorPacket p) { got1.Add(p); };
+                        Codec.ReadFrame(r2, on2);
+                        Codec.ReadFrame(r1, on1);
 
                         Cursor.Position = new Point(310, 210);
                         Thread.Sleep(300);
-                        patch.BackColor = Color.Blue;
-                        patch.Refresh();
-                        Wire.Pump(delegate { return false; }, 200);
-                        ReadDiff(r1, delegate (CursorWire.CursorPacket p) { got1.Add(p); });
-                        ReadDiff(r2, delegate (CursorWire.CursorPacket p) { got2.Add(p); });
+                        Recolor(patch, Color.Blue);
+                        ReadDiff(r1, on1);
+                        ReadDiff(r2, on2);
 
                         Assert.Empty(got1);
                         CursorWire.CursorPacket last = got2[got2.Count - 1];
