@@ -67,6 +67,35 @@ namespace LanCast.Tests
                         Codec.Frame diff = ReadDiff(r, null);
                         Assert.Equal(key.Width, diff.Width);
                         Assert.True(diff.Tiles[0].W <= Codec.TileSize && diff.Tiles[0].H <= Codec.TileSize);
+
+                        // A viewer that stops reading falls behind (noise makes the changed tiles
+                        // large enough to fill the socket) and its backlog is dropped. When it
+                        // reads again, a keyframe of the screen as it is now comes before any
+                        // tileless keep-alive frame.
+                        using (Bitmap noise = new Bitmap(640, 640))
+                        {
+                            Random rnd = new Random(1);
+                            for (int y = 0; y < noise.Height; y++)
+                                for (int x = 0; x < noise.Width; x++) noise.SetPixel(x, y, Color.FromArgb(rnd.Next(256), rnd.Next(256), rnd.Next(256)));
+                            patch.Size = noise.Size;
+                            patch.BackgroundImage = noise;
+                            for (int i = 0; i < 50; i++)
+                            {
+                                noise.RotateFlip(RotateFlipType.RotateNoneFlipX);
+                                patch.Refresh();
+                                Wire.Pump(delegate { return false; }, 80);
+                            }
+                            patch.BackgroundImage = null;
+                        }
+                        Recolor(patch, Color.Lime);
+                        while (true)
+                        {
+                            Codec.Frame f = Codec.ReadFrame(r);
+                            Assert.NotEmpty(f.Tiles);
+                            if (f.Type != 0) continue;
+                            using (Bitmap b = Codec.DecodeJpeg(f.Tiles[0].Jpeg))
+                                if (b.GetPixel(100, 100).G > 200) break;
+                        }
                     }
                 }
                 finally { server.Stop(); }

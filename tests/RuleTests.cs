@@ -22,6 +22,7 @@ namespace LanCast.Tests
             Assert.Equal(6000, port);
 
             port = 5959;
+            Assert.Equal("pc-1", NetUtil.CleanHost("pc-1:5959", ref port));
             Assert.Equal("fe80::1%12", NetUtil.CleanHost("fe80::1%12", ref port));
             Assert.Equal("host:abc", NetUtil.CleanHost("host:abc", ref port));
             Assert.Equal("", NetUtil.CleanHost("", ref port));

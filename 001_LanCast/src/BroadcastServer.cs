@@ -33,7 +33,7 @@ namespace LanCast {
         private readonly bool shareCursor;
         /// <summary>
         /// Starts true so the first frame sent is a keyframe. It is set again whenever a viewer
-        /// joins and on Stop.
+        /// joins or falls behind, and on Stop.
         /// </summary>
         private volatile bool forceKey = true;
         private TcpListener listener;
@@ -201,9 +201,11 @@ namespace LanCast {
                         data = c.Pending.Dequeue();
                         // More than 12 packets waiting means the viewer is falling behind.
                         // Dropping diffs alone would break later diffs, so the backlog is replaced
-                        // with the self-contained latest keyframe and cursor packet.
+                        // with the self-contained latest keyframe and cursor packet. That keyframe
+                        // may be older than the dropped diffs, so a fresh one is asked for.
                         if (c.Pending.Count > 12) {
                             c.Pending.Clear();
+                            this.forceKey = true;
                             if (this.lastFull != null) c.Pending.Enqueue(this.lastFull);
                             byte[] cp = this.lastCursorPacket;
                             if (c.Version >= Codec.ProtocolVersion && cp != null) c.Pending.Enqueue(cp);

@@ -67,11 +67,11 @@ namespace LanCast
             if (colon > 0 && h.IndexOf(':', colon + 1) < 0)
             {
                 string tail = h.Substring(colon + 1);
-                int p = port;
+                int p = 0;
 
                 TakePort(tail, ref p);
 
-                if (p != port)
+                if (p > 0)
                 {
                     port = p;
 
