@@ -61,8 +61,12 @@ namespace LanCast {
         internal void Start() {
             // A second Start while running does nothing.
             if (this.running) return;
-            this.running = true;
+            // Threads of an earlier run end first, so they do not run on beside the new ones.
+            if (this.captureThread != null) this.captureThread.Join();
+            if (this.cursorThread != null) this.cursorThread.Join();
+            // running is set only once the listener exists, so a busy port leaves Start retryable.
             this.listener = CreateListener(this.port);
+            this.running = true;
             this.acceptThread = new Thread(this.AcceptLoop);
             this.acceptThread.IsBackground = true; this.acceptThread.Name = "LanCast-Accept";
             this.acceptThread.Start();

@@ -176,6 +176,7 @@ namespace LanCast
                     chkCursor.Checked);
                 server.Start();
                 btnStart.Text = "停止广播";
+                lblStatus.ForeColor = Color.FromArgb(60, 110, 60);
                 lblStatus.Text = "广播中 · TCP " + nudPort.Value
                     + (server.DualStack ? " · IPv4 + IPv6" : " · 仅 IPv4") + " · 等待观看端连接";
                 // The server was built with these values. They stay locked while it runs and only
@@ -186,7 +187,7 @@ namespace LanCast
             catch (Exception ex)
             {
                 // Clearing server makes the button try to start again instead of stopping a server
-                // that never ran. The red status stays until StopServer resets the colour.
+                // that never ran. The red status stays until a later start or StopServer resets it.
                 server = null;
                 lblStatus.ForeColor = Color.Red;
                 lblStatus.Text = "启动失败（端口被占用？）：" + ex.Message;
@@ -217,13 +218,14 @@ namespace LanCast
                 BeginInvoke((TextHandler)UpdateClients, text);
                 return;
             }
+            // A callback queued before Stop can still arrive. The server check keeps it from
+            // refilling the list or overwriting the stopped status.
+            if (server == null) return;
             lstClients.Items.Clear();
             // Null or empty text means no viewers, giving a count of 0.
             string[] lines = string.IsNullOrEmpty(text) ? new string[0] : text.Split('\n');
             for (int i = 0; i < lines.Length; i++) lstClients.Items.Add(lines[i]);
-            // A callback queued before Stop can still arrive. The server check keeps it from
-            // overwriting the stopped status.
-            if (server != null) lblStatus.Text = "广播中 · 在线 " + lines.Length + " 台";
+            lblStatus.Text = "广播中 · 在线 " + lines.Length + " 台";
         }
 
         private void UpdateStats(string text)

@@ -97,7 +97,7 @@ namespace LanCast
                     int x = ox + (int)Math.Round((rp.X - hot.X) * scale);
                     int y = oy + (int)Math.Round((rp.Y - hot.Y) * scale);
 
-                    rc.Draw(g, new Rectangle(x, y, w, h));
+                    rc.DrawStretched(g, new Rectangle(x, y, w, h));
                 }
                 catch
                 {
@@ -130,6 +130,7 @@ namespace LanCast
         private readonly ViewerPanel panel = new ViewerPanel();
         private volatile bool alive = true;
         private Thread worker;
+        private volatile Socket sock;
 
         private FormWindowState prevState;
         private FormBorderStyle prevBorder;
@@ -194,6 +195,12 @@ namespace LanCast
                 if (worker != null && worker.IsAlive)
                 {
                     worker.Interrupt();
+                }
+
+                // Interrupt does not end a blocking socket read; closing the socket does.
+                if (sock != null)
+                {
+                    sock.Close();
                 }
             }
             catch
@@ -316,8 +323,6 @@ namespace LanCast
 
         private void ReceiveLoop()
         {
-            Socket sock = null;
-
             try
             {
                 SetStatus("正在连接 " + host + ":" + port + " …");
