@@ -351,12 +351,12 @@ namespace LanCast {
             CursorWire.CursorPacket last = new CursorWire.CursorPacket();
             bool have = false;
             int ticks = 0;
-            int pollMs = 33;
+            int pollMs = 1000 / CursorWire.RefreshHz;
             while (this.running) {
                 CursorWire.CursorPacket cur;
                 try { cur = CursorWire.Sample(this.scale); } catch { Thread.Sleep(100); continue; }
                 ticks++;
-                if (!have || !CursorWire.Same(cur, last) || ticks % 30 == 0) {
+                if (!have || !CursorWire.Same(cur, last) || ticks % CursorWire.RefreshHz == 0) {
                     byte[] data = CursorWire.Build(cur);
                     // Kept so newly joined or resynced viewers get the current pointer.
                     this.lastCursorPacket = data;

@@ -39,7 +39,7 @@ namespace LanCast
         internal static void Load(out string host, out int port, out string name)
         {
             host = "";
-            port = 5959;
+            port = Codec.DefaultPort;
             name = Environment.UserName;
 
             try
@@ -161,7 +161,7 @@ namespace LanCast
         private readonly Label lblTip = new Label();
 
         internal string Host = "";
-        internal int Port = 5959;
+        internal int Port = Codec.DefaultPort;
         internal string DisplayName = "";
         internal string Pin = "";
 

@@ -17,7 +17,7 @@ namespace LanCast
         private const uint SRCCOPY = 0x00CC0020;
         private const int COLORONCOLOR = 3;
         private const uint DIB_RGB_COLORS = 0;
-        private const int TileSize = 64;
+        private const int TileSize = Codec.TileSize;
 
         private readonly int scale;
         private IntPtr screenDc;

@@ -75,7 +75,7 @@ namespace LanCast
         {
             if (childOpen) return;
             // Host windows opened from here use port 5959 and wait for the Start button.
-            ShowChild(new HostForm(5959, false));
+            ShowChild(new HostForm(Codec.DefaultPort, false));
         }
 
         private void OnView(object sender, EventArgs e)

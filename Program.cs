@@ -28,7 +28,7 @@ namespace LanCast
                     {
                         // A non-numeric port makes int.Parse throw. The catch below shows it in a
                         // message box and returns exit code 2.
-                        int port = args.Length > 1 ? int.Parse(args[1]) : 5959;
+                        int port = args.Length > 1 ? int.Parse(args[1]) : Codec.DefaultPort;
                         Application.Run(new HostForm(port, true));
 
                         return 0;
@@ -37,7 +37,7 @@ namespace LanCast
                     if (cmd == "--viewer")
                     {
                         string host = args.Length > 1 ? args[1] : "127.0.0.1";
-                        int port = args.Length > 2 ? int.Parse(args[2]) : 5959;
+                        int port = args.Length > 2 ? int.Parse(args[2]) : Codec.DefaultPort;
                         Application.Run(new ViewerWindow(host, port, "命令行", ""));
 
                         return 0;
