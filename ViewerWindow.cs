@@ -24,7 +24,6 @@ namespace LanCast
         internal bool HasCursor;
 
         internal ViewerPanel()
-            : base()
         {
             // Double buffering with all painting in WM_PAINT avoids flicker on per-frame repaints.
             // ResizeRedraw makes the letterboxing follow the window size.
@@ -141,9 +140,8 @@ namespace LanCast
         internal ViewerWindow(string host, int port, string name, string pin)
         {
             // 直接传进来的地址也过一遍清理，命令行与内部调用都兼容
-            int p = port;
-            this.host = NetUtil.CleanHost(host, ref p);
-            this.port = p;
+            this.host = NetUtil.CleanHost(host, ref port);
+            this.port = port;
             this.name = name;
             this.pin = pin;
 
@@ -349,7 +347,7 @@ namespace LanCast
                 net.Flush();
 
                 System.IO.BinaryReader reader = new System.IO.BinaryReader(net);
-                CursorHandler onCursor = delegate (CursorWire.CursorPacket c) { OnRemoteCursor(c); };
+                CursorHandler onCursor = OnRemoteCursor;
 
                 string peer = NetUtil.Text(used);
                 int frames = 0;
@@ -502,7 +500,7 @@ namespace LanCast
                                 {
                                     // Each tile is stretched into its rectangle, given in canvas
                                     // pixels.
-                                    g.DrawImage(bmp, new Rectangle((int)t.X, (int)t.Y, (int)t.W, (int)t.H));
+                                    g.DrawImage(bmp, new Rectangle(t.X, t.Y, t.W, t.H));
                                 }
                             }
                         }
