@@ -96,7 +96,7 @@ namespace LanCast
                     int x = ox + (int)Math.Round((rp.X - hot.X) * scale);
                     int y = oy + (int)Math.Round((rp.Y - hot.Y) * scale);
 
-                    rc.DrawStretched(g, new Rectangle(x, y, w, h));
+                    rc.Draw(g, new Rectangle(x, y, w, h));
                 }
                 catch
                 {

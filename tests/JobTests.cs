@@ -224,6 +224,30 @@ namespace LanCast.Tests
         }
 
         [Fact]
+        public void ViewerDrawsTheHostPointer()
+        {
+            using (ViewerPanel panel = new ViewerPanel())
+            using (Bitmap shot = new Bitmap(200, 130))
+            {
+                panel.Size = shot.Size;
+                panel.Canvas = new Bitmap(200, 100);
+                using (Graphics g = Graphics.FromImage(panel.Canvas)) g.Clear(Color.Black);
+                panel.RemoteCursor = Cursors.Arrow;
+                panel.RemotePos = new Point(100, 40);
+                panel.RemoteVisible = true;
+                panel.HasCursor = true;
+                panel.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
+
+                // Rows above the status bar show only the black canvas and the pointer.
+                int lit = 0;
+                for (int y = 0; y < 100; y++)
+                    for (int x = 0; x < 200; x++)
+                        if (shot.GetPixel(x, y).GetBrightness() > 0.5f) lit++;
+                Assert.True(lit > 20, lit + " lit pixels");
+            }
+        }
+
+        [Fact]
         public void ConnectSettingsAreRemembered()
         {
             string dir = Path.Combine(Path.GetTempPath(), "lancast-" + Guid.NewGuid().ToString("N"));
